@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -9,26 +10,28 @@ using Xunit;
 namespace YouTubePocket.Tests
 {
     /// <summary>
-    /// Drives PocketForm as its buttons do, with the stand-ins that stubs/test sets up. MessageBox
-    /// blocks, so a timer inside its loop closes each box and keeps its text.
+    /// Drives PocketForm as its buttons do, with the stand-ins that stubs/test sets up. A message box
+    /// or the log window blocks, so a timer inside its loop closes it and keeps its text.
     /// </summary>
     public class FormTests : IDisposable
     {
         static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
         readonly string saveTo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        readonly PocketForm form;
+        PocketForm form;
         readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
         string message;
 
         public FormTests() {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             closer.Tick += delegate {
-                foreach (Form f in Application.OpenForms) if (f.GetType().Name == "MessageBoxForm") { message = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); f.Close(); break; }
+                foreach (Form f in Application.OpenForms) if (f.Modal) { message = f.GetType().Name == "MessageBoxForm" ? (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f) : f.Controls[0].Text; f.Close(); break; }
             };
             closer.Start();
-            form = new PocketForm(); form.Show();
+            Restart();
             Get<TextBox>("folder").Text = saveTo;
         }
+
+        void Restart() { if (form != null) { form.Close(); form.Dispose(); } form = new PocketForm(); form.Show(); }
 
         public void Dispose() { closer.Dispose(); form.Close(); form.Dispose(); }
 
@@ -83,6 +86,62 @@ namespace YouTubePocket.Tests
             Assert.StartsWith("非公開・削除済み", message);
             Download(Library("upcoming000", "{\"live_status\": \"is_upcoming\"}", Tone), 1, 0);
             Assert.StartsWith("ライブ配信中・公開前", message);
+        }
+
+        [Fact]
+        public void LogOfARunIsKeptAndShownAfterARestart() {
+            Download("https://youtu.be/missing0000", 0, 0);
+            Assert.Contains("missing0000: Video unavailable", File.ReadAllText(Path.Combine(Root, "data", "latest.log")));
+            Restart();
+            form.Controls.OfType<Button>().First(b => b.Text == "詳細ログ").PerformClick();
+            Assert.Contains("missing0000: Video unavailable", message);
+        }
+
+        [Fact]
+        public void CancelAndClosingStopADownloadWithItsProcesses() {
+            string link = Library("video02160p", null, "-f lavfi -i testsrc=size=3840x2160:rate=1 -t 2 -c:v rawvideo -pix_fmt yuv420p v2160.nut", Tone);
+            foreach (Action stop in new Action[] { () => Get<Button>("cancel").PerformClick(), () => form.Close() }) {
+                Get<TextBox>("url").Text = link; Get<ComboBox>("mode").SelectedIndex = 0; Get<ComboBox>("quality").SelectedIndex = 2;
+                Get<Button>("start").PerformClick();
+                Until(() => Get<Label>("status").Text.StartsWith("取得中"));
+                stop();
+                Until(() => Get<Button>("start").Enabled);
+                Assert.True(form.Visible);
+                Assert.StartsWith("中止しました", Get<Label>("status").Text);
+                Assert.NotEmpty(Directory.GetFiles(saveTo, "*.part"));
+                using (var p = Process.Start(new ProcessStartInfo("pgrep", "-f video02160p") { UseShellExecute = false })) { p.WaitForExit(); Assert.Equal(1, p.ExitCode); }
+            }
+        }
+
+        [Fact]
+        public void PasteTakesTheTrimmedClipboardText() {
+            Clipboard.SetText("  https://youtu.be/dQw4w9WgXcQ \n");
+            Get<Button>("paste").PerformClick();
+            Assert.Equal("https://youtu.be/dQw4w9WgXcQ", Get<TextBox>("url").Text);
+        }
+
+        [Fact]
+        public void AudioModesDisableTheQualityAndChangeTheHint() {
+            Get<ComboBox>("mode").SelectedIndex = 1;
+            Assert.False(Get<ComboBox>("quality").Enabled);
+            Assert.StartsWith("MP3", Get<Label>("hint").Text);
+            Get<ComboBox>("mode").SelectedIndex = 2;
+            Assert.StartsWith("WAV", Get<Label>("hint").Text);
+            Get<ComboBox>("mode").SelectedIndex = 0;
+            Assert.True(Get<ComboBox>("quality").Enabled);
+        }
+
+        [Fact]
+        public void SettingsComeBackAndOutOfRangeValuesLeaveTheDefaults() {
+            Get<ComboBox>("mode").SelectedIndex = 2; Get<ComboBox>("quality").SelectedIndex = 2;
+            Restart();
+            Assert.Equal(saveTo, Get<TextBox>("folder").Text);
+            Assert.Equal(2, Get<ComboBox>("mode").SelectedIndex); Assert.Equal(2, Get<ComboBox>("quality").SelectedIndex);
+            form.Close();
+            File.WriteAllText(Path.Combine(Root, "data", "settings.xml"), "<settings><folder>relative</folder><mode>3</mode><quality>-1</quality></settings>");
+            form = new PocketForm();
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "YouTube Pocket"), Get<TextBox>("folder").Text);
+            Assert.Equal(0, Get<ComboBox>("mode").SelectedIndex); Assert.Equal(0, Get<ComboBox>("quality").SelectedIndex);
         }
 
         [Fact]
