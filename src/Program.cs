@@ -16,7 +16,7 @@ namespace YouTubePocket {
             bool created;
             // The name is keyed to the install folder, so copies in different folders can run
             // together; "Local\" limits the check to the current logon session.
-            string mutexName="Local\\YouTubePocket-"+AppDomain.CurrentDomain.BaseDirectory.GetHashCode().ToString("X");
+            string mutexName="Local\\YouTubePocket-"+BitConverter.ToString(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(AppDomain.CurrentDomain.BaseDirectory))).Replace("-","");
             // Disposing the mutex after Run returns releases ownership, letting a later start
             // proceed.
             using(var mutex=new Mutex(true,mutexName,out created)){
