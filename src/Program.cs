@@ -1,11 +1,7 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Linq;
 
 namespace YouTubePocket {
     public static class Program {
