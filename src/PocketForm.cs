@@ -99,15 +99,15 @@ namespace YouTubePocket
             open.Click += delegate { try { Directory.CreateDirectory(folder.Text); Process.Start(new ProcessStartInfo(folder.Text) { UseShellExecute = true }); } catch (Exception ex) { ShowError(ex.Message); } };
             update = ButtonOn(this, "取得ツールを更新", 212, 589, 190, 37, false);
             update.Click += async delegate { await UpdateTools(); };
-            var details = ButtonOn(this, "詳細ログ", 416, 589, 140, 37, false);
-            details.Click += delegate { ShowDetails(); };
+            var detailsButton = ButtonOn(this, "詳細ログ", 416, 589, 140, 37, false);
+            detailsButton.Click += delegate { ShowDetails(); };
             var help = ButtonOn(this, "使い方", 570, 589, 164, 37, false);
             help.Click += delegate { try { Process.Start(new ProcessStartInfo(Path.Combine(root, "使い方.txt")) { UseShellExecute = true }); } catch (Exception ex) { ShowError(ex.Message); } };
             LabelAt("ご自身の動画や、保存・利用の許可がある動画にお使いください。", 28, 648, 700, 25, 9, false).ForeColor = muted;
             LabelAt("広告なし  ·  アカウント登録なし  ·  パソコンに直接保存", 28, 675, 700, 23, 9, false).ForeColor = muted;
             // This field is the log buffer; it is never added to the form and is shown only by
             // copying its text into the details window.
-            this.details = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Font = new Font("Consolas", 9F) };
+            details = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Font = new Font("Consolas", 9F) };
             LoadSettings(); RefreshMode();
             FormClosing += delegate(object sender, FormClosingEventArgs e) {
                 // Closing is refused while busy; a download is cancelled so the user can close
