@@ -24,15 +24,15 @@ namespace YouTubePocket
         /// </summary>
         public static string Quote(string value) { return "\"" + Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""; }
         /// <summary>
-        /// saved is "MP4", "MP3" or "WAV"; height caps the video only. --no-quiet keeps the normal
+        /// format is "MP4", "MP3" or "WAV"; height caps the video only. --no-quiet keeps the normal
         /// output that --print would silence, and --encoding utf-8 matches what the form reads.
         /// </summary>
-        public static string Arguments(string url, string folder, string saved, int height, string tools) {
-            string format = saved == "MP4" ? "-f " + Quote("bv*[height<=" + height + "]+ba/b[height<=" + height + "]") + " -S " + Quote("vcodec:h264,acodec:aac") + " --merge-output-format mp4 --recode-video mp4"
-                : "-f " + Quote("ba/b") + " -x --audio-format " + saved.ToLowerInvariant() + (saved == "MP3" ? " --audio-quality 0" : "");
+        public static string Arguments(string url, string folder, string format, int height, string tools) {
+            string options = format == "MP4" ? "-f " + Quote("bv*[height<=" + height + "]+ba/b[height<=" + height + "]") + " -S " + Quote("vcodec:h264,acodec:aac") + " --merge-output-format mp4 --recode-video mp4"
+                : "-f " + Quote("ba/b") + " -x --audio-format " + format.ToLowerInvariant() + (format == "MP3" ? " --audio-quality 0" : "");
             return "--ignore-config --no-playlist --newline --no-quiet --encoding utf-8 --ffmpeg-location " + Quote(Path.Combine(tools, "ffmpeg.exe")) + " --js-runtimes " + Quote("deno:" + Path.Combine(tools, "deno.exe"))
                 + " --match-filters " + Quote("!is_live & live_status!=is_upcoming") + " --progress-template " + Quote("download:PROGRESS: %(progress._percent_str)s") + " --print " + Quote("after_move:FILE:%(filepath)s")
-                + " -P " + Quote(folder) + " -o " + Quote("%(title)s [%(id)s].%(ext)s") + " " + format + " " + Quote(url);
+                + " -P " + Quote(folder) + " -o " + Quote("%(title)s [%(id)s].%(ext)s") + " " + options + " " + Quote(url);
         }
     }
 }

@@ -199,8 +199,8 @@ namespace YouTubePocket
             catch (Exception ex) { ShowError("保存先に書き込めません。「変更」で別のフォルダを選んでください。\n" + ex.Message); return; }
             // These arrays follow the item order of the mode and quality lists, and LoadSettings
             // accepts only indexes 0 to 2, so the lookups stay in range.
-            string saved = new string[] { "MP4", "MP3", "WAV" }[mode.SelectedIndex]; int height = new int[] { 1080, 720, 2160 }[quality.SelectedIndex];
-            string args = Engine.Arguments(normalized, folder.Text, saved, height, tools);
+            string format = new string[] { "MP4", "MP3", "WAV" }[mode.SelectedIndex]; int height = new int[] { 1080, 720, 2160 }[quality.SelectedIndex];
+            string args = Engine.Arguments(normalized, folder.Text, format, height, tools);
             // lastFile and the log are reset before each run so an earlier run's output cannot be
             // mistaken for this one's.
             SaveSettings(); lastFile = ""; details.Clear(); cancellation = new CancellationTokenSource();
